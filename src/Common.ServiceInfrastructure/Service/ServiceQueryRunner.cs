@@ -1,5 +1,4 @@
 using Common.ServiceInfrastructure.ConfigurationParts;
-using Common.ServiceInfrastructure.Logging;
 using Common.Support.ErrorHandling;
 using Humanizer;
 using Newtonsoft.Json;

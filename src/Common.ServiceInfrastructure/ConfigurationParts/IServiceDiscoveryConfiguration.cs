@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.ServiceInfrastructure.ConfigurationParts
+{
+    public interface IServiceDiscoveryConfiguration
+    {
+        Uri ServiceDiscoveryUri { get; }
+    }
+}

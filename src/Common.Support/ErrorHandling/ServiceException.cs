@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Support.ErrorHandling
+{
+    public class ServiceException : Exception
+    {
+        public ServiceException(string message) : base(message)
+        {
+        }
+    }
+}
