@@ -69,11 +69,10 @@ namespace Common.ServiceInfrastructure.Tests
         }
 
         [Fact]
-        public async Task AQueryThatFailsIsNotRetriedWhenTheServiceIsNotLicensed()
+        public async Task AQueryThatFailsThrowsWhenTheServiceIsNotLicensed()
         {
-            var item = await _runner.GetResultFromService<Item>("Broken", "items", "find", "{\"Name\":\"x\"}");
-
-            Assert.Null(item);
+            await Assert.ThrowsAsync<ServiceException>(() => _runner.GetResultFromService<Item>("Broken", "items", "find", "{\"Name\":\"x\"}"));
+            await Assert.ThrowsAsync<ServiceException>(() => _runner.GetResultFromServiceWithComplexParameters<Item>("Broken", "items", "save", "{\"Name\":\"x\"}"));
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Common.ServiceInfrastructure.Service
 
         public async Task<string> GetRawResultFromUri(Uri uri, bool shouldBufferHTTPResponse = false, int bufferSize = 307200)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             client.BaseAddress = uri;
             client.MaxResponseContentBufferSize = bufferSize;
@@ -74,7 +74,7 @@ namespace Common.ServiceInfrastructure.Service
             var serviceFinder = new ServiceFinder(this._serviceDiscoveryConfiguration);
             var url = await serviceFinder.GetServiceUri(serviceName);
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             client.BaseAddress = url;
             client.MaxResponseContentBufferSize = bufferSize;
@@ -120,7 +120,7 @@ namespace Common.ServiceInfrastructure.Service
 
                 if (!goAhead)
                 {
-                    break;
+                    throw exception;
                 }
 
                 await Task.Delay(6000);
@@ -146,7 +146,7 @@ namespace Common.ServiceInfrastructure.Service
             var serviceFinder = new ServiceFinder(this._serviceDiscoveryConfiguration);
             var url = await serviceFinder.GetServiceUri(serviceName);
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             client.BaseAddress = url;
             client.MaxResponseContentBufferSize = bufferSize;
@@ -208,7 +208,7 @@ namespace Common.ServiceInfrastructure.Service
 
                 if (!goAhead)
                 {
-                    break;
+                    throw exception;
                 }
 
                 await Task.Delay(6000);
