@@ -64,9 +64,7 @@ namespace Common.ServiceInfrastructure.Service
 
         public async Task<TResult> GetResultFromServiceWithComplexParameters<TResult>(string serviceName, string routeName, string content, bool shouldBufferHTTPResponse = false, int bufferSize = 307200)
         {
-            var result = await this.GetResultFromServiceWithComplexParameters<TResult>(serviceName, routeName, "GET", content);
-
-            return result;
+            return await this.GetResultFromServiceWithComplexParameters<TResult>(serviceName, routeName, "GET", content);
         }
 
         public async Task<TResult> GetResultFromServiceWithComplexParameters<TResult>(string serviceName, string routeName, string methodName, string content, int bufferSize = 307200)
