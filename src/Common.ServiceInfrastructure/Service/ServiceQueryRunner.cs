@@ -112,9 +112,9 @@ namespace Common.ServiceInfrastructure.Service
 
                 await Task.Delay(4000);
 
-                var serviceAvailibilityChecker = new ServiceAvailabilityChecker(_serviceDiscoveryConfiguration, new LicenseChecker(_serviceDiscoveryConfiguration));
+                var serviceAvailabilityChecker = new ServiceAvailabilityChecker(_serviceDiscoveryConfiguration, new LicenseChecker(_serviceDiscoveryConfiguration));
 
-                var goAhead = await serviceAvailibilityChecker.IsServiceAvailable(serviceName);
+                var goAhead = await serviceAvailabilityChecker.IsServiceAvailable(serviceName);
 
                 if (!goAhead)
                 {
@@ -200,9 +200,9 @@ namespace Common.ServiceInfrastructure.Service
 
                 await Task.Delay(4000);
 
-                var serviceAvailibilityChecker = new ServiceAvailabilityChecker(_serviceDiscoveryConfiguration, new LicenseChecker(_serviceDiscoveryConfiguration));
+                var serviceAvailabilityChecker = new ServiceAvailabilityChecker(_serviceDiscoveryConfiguration, new LicenseChecker(_serviceDiscoveryConfiguration));
 
-                var goAhead = await serviceAvailibilityChecker.IsServiceAvailable(serviceName);
+                var goAhead = await serviceAvailabilityChecker.IsServiceAvailable(serviceName);
 
                 if (!goAhead)
                 {
